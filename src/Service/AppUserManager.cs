@@ -50,7 +50,7 @@ namespace DRALAVAN.Lib.Identity.Family.Service
         {
             // The include name must match the navigation property's name on the user entity. A
             // user that is not found gives null.
-            return await _appUserStore.GetUserWithExtendInfo(userId, includeProperties: "ExtendInformations");
+            return await _appUserStore.GetUserWithExtendInfo(userId, userExtendsInfoPropertyName: "ExtendInformations");
         }
 
         public async Task<IList<AppIdentityUserExtendInfo>> GetExtendInfo(Guid userId)

@@ -4,9 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.Linq.Expressions;
 using DRALAVAN.Lib.Authentication.OAuth2.Wechat;
-using DRALAVAN.Lib.Core.Standard;
 using DRALAVAN.Lib.Entity;
-using DRALAVAN.Lib.Identity.Family.Service.Abstractions;
 
 namespace DRALAVAN.Lib.Identity.Family.Service
 {

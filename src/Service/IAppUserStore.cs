@@ -7,7 +7,6 @@ using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
 using DRALAVAN.Lib.Data;
-using DRALAVAN.Lib.Data.EntityFrameworkCore;
 using DRALAVAN.Lib.Entity;
 
 namespace DRALAVAN.Lib.Identity.Family.Service
