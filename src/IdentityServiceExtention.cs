@@ -255,7 +255,6 @@ namespace DRALAVAN.Lib.Identity.Family
                          builer.AuthenticationSchemes.Add(IdentityConstants.ExternalScheme);
                          // These names must match the scheme names built in the WeChat branches
                          // above.
-                         builer.AuthenticationSchemes.Add($"{ _wechatAuthenticationScheme}{WechatAppType.Web.ToString()}");
                          builer.AuthenticationSchemes.Add($"{ _wechatAuthenticationScheme}{WechatAppType.Internal.ToString()}");
                          builer.RequireAuthenticatedUser();
                      });
