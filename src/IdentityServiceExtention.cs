@@ -253,7 +253,7 @@ namespace DRALAVAN.Lib.Identity.Family
                          // identities from each scheme are merged into one user.
                          builer.AuthenticationSchemes.Add(IdentityConstants.ApplicationScheme);
                          builer.AuthenticationSchemes.Add(IdentityConstants.ExternalScheme);
-                         // These names must match the scheme names built in the WeChat branches
+                         // This name must match the scheme name built in the WeChat branches
                          // above.
                          builer.AuthenticationSchemes.Add($"{ _wechatAuthenticationScheme}{WechatAppType.Internal.ToString()}");
                          builer.RequireAuthenticatedUser();
