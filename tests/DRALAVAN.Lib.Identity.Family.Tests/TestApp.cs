@@ -72,11 +72,8 @@ namespace DRALAVAN.Lib.Identity.Family.Tests
         /// <summary>
         /// Runs one call in a scope of its own, as one request would.
         /// </summary>
-        public async Task<T> Users<T>(Func<AppUserManager, Task<T>> call)
-        {
-            using var scope = _app.Services.CreateScope();
-            return await call(scope.ServiceProvider.GetRequiredService<AppUserManager>());
-        }
+        public Task<T> Users<T>(Func<AppUserManager, Task<T>> call) =>
+            Scope(services => call(services.GetRequiredService<AppUserManager>()));
 
         public Task Users(Func<AppUserManager, Task> call) => Users(async m => { await call(m); return 0; });
 
