@@ -341,7 +341,7 @@ namespace DRALAVAN.Lib.Identity.Family
                             {
                                 value = defaultValue;
                             }
-                            redirectUri = $"{redirectUri}{fh}{key}={value}";
+                            redirectUri = $"{redirectUri}{fh}{key}={System.Net.WebUtility.UrlEncode(value)}";
                             return redirectUri;
                         }
                         redirectUri = dm("tenant", identityOption.DefaultTenant);

@@ -183,12 +183,14 @@ namespace DRALAVAN.Lib.Identity.Family.Service
                 try
                 {
                     Infants.Add(infant);
+                    // Saved first, so the handler below finds the new infant and its key.
+                    await Context.SaveChangesAsync();
                     _logger.LogDebug($"ADD_INFANT>CHANGE_DEFAULT_INFANT→infantId:{infant.Id}|userId:{infant.UserId}");
                     await _changeDefaultInfantHandler(infant.Id, infant.UserId);
 
-                    tran.Commit();
-                    
                     await Context.SaveChangesAsync();
+
+                    tran.Commit();
 
                     return infant.Id;
                 }
@@ -234,8 +236,8 @@ namespace DRALAVAN.Lib.Identity.Family.Service
                 try
                 {
                     await _changeDefaultInfantHandler(infantId, userId);    
-                    tran.Commit();
                     await Context.SaveChangesAsync();
+                    tran.Commit();
                 }
                 catch (Exception ex)
                 {
@@ -432,8 +434,8 @@ namespace DRALAVAN.Lib.Identity.Family.Service
                         }
                     }
 
-                    tran.Commit();
                     await Context.SaveChangesAsync();
+                    tran.Commit();
                 }
                 catch (Exception ex)
                 {
@@ -445,14 +447,17 @@ namespace DRALAVAN.Lib.Identity.Family.Service
 
         /// <summary>
         /// RegisterChannel is a '|'-joined list of app ids. Starting from null, adding "a1" gives
-        /// "|a1", and then adding "b2" gives "|a1|b2". The check is a substring match, so an appId
-        /// that occurs inside an existing entry counts as present and is not added. Changes are
-        /// saved immediately.
+        /// "|a1", and then adding "b2" gives "|a1|b2". An appId that is already an entry is not
+        /// added again. Changes are saved immediately. An unknown user gives null.
         /// </summary>
         private async Task<string> _addOrUpdateOwnedApp(AppIdentityUser user,string appId)
         {
+            if (user == null)
+            {
+                return null;
+            }
             string channel = user.RegisterChannel != null ? user.RegisterChannel : "";
-            if (!channel.Contains(appId))
+            if (!channel.Split('|').Contains(appId))
             {
                 channel = channel + "|" + appId;
                 user.RegisterChannel = channel;

@@ -301,12 +301,15 @@ namespace DRALAVAN.Lib.Identity.Family.Service
             {
                 // The new infant is only staged here, so the query in _cancelCurrentDefaultInfant
                 // finds the previous default in the database, not this one. Its IsDefault is kept
-                // as the caller set it.
+                // as the caller set it, and the previous default is cleared only for a new default.
                 Infants.Add(infant);
                 _logger.LogDebug($"ADD_INFANT>CANCEL_DEFAULT_INFANT→userId:{infant.UserId}");
-                await _cancelCurrentDefaultInfant(infant.UserId);
-                transaction.Commit();
+                if (infant.IsDefault)
+                {
+                    await _cancelCurrentDefaultInfant(infant.UserId);
+                }
                 await Context.SaveChangesAsync();
+                transaction.Commit();
                 // For a database-generated key, Id is filled in only after SaveChangesAsync.
                 return infant.Id;
             }
@@ -351,8 +354,8 @@ namespace DRALAVAN.Lib.Identity.Family.Service
             try
             {
                 await _changeDefaultInfantHandler(infantId, userId);
-                transaction.Commit();
                 await Context.SaveChangesAsync();
+                transaction.Commit();
             }
             catch (Exception ex)
             {
@@ -502,8 +505,8 @@ namespace DRALAVAN.Lib.Identity.Family.Service
                         }
                     }
                 }
-                transaction.Commit();
                 await Context.SaveChangesAsync();
+                transaction.Commit();
             }
             catch (Exception ex)
             {
@@ -543,10 +546,14 @@ namespace DRALAVAN.Lib.Identity.Family.Service
         {
 
             // RegisterChannel is a "|"-joined list. Starting from null, adding "app1" gives
-            // "|app1", and adding "app2" then gives "|app1|app2". Presence is tested with Contains
-            // on the whole string.
+            // "|app1", and adding "app2" then gives "|app1|app2". Presence is tested against each
+            // entry of the list. An unknown user gives null.
+            if (user == null)
+            {
+                return null;
+            }
             var userRegisterAppsStr = user.RegisterChannel ?? "";
-            if (!userRegisterAppsStr.Contains(appId))
+            if (!userRegisterAppsStr.Split('|').Contains(appId))
             {
                 userRegisterAppsStr = $"{userRegisterAppsStr}|{appId}";
                 user.RegisterChannel = userRegisterAppsStr;

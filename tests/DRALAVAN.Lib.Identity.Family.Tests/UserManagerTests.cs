@@ -165,6 +165,8 @@ namespace DRALAVAN.Lib.Identity.Family.Tests
             Assert.Equal(new[] { "", "app1" }, await app.Users(m => m.AddOrUpdateOwnedApp(user.Id, "app1")));
             Assert.Equal(new[] { "", "app1", "app2" }, await app.Users(m => m.AddOrUpdateOwnedAppFromExternalLogin("open-1", "WeChat", "app2")));
             Assert.Equal(new[] { "", "app1", "app2" }, (await app.Users(m => m.FindByIdAsync(user.Id.ToString()))).OwnedApp);
+            Assert.Null(await app.Users(m => m.AddOrUpdateOwnedApp(Guid.NewGuid(), "app1")));
+            Assert.Null(await app.Users(m => m.AddOrUpdateOwnedAppFromExternalLogin("open-9", "WeChat", "app1")));
         }
 
         [Fact]
