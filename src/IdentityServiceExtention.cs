@@ -82,16 +82,16 @@ namespace DRALAVAN.Lib.Identity.Family
             services.AddDbContextPool<AppIdentityContext>(options => options.UseSqlServer(configuration.GetConnectionString(connectionStringKey), _ => { }), 1024);
 
             //添加wechat stateDataFormatter缓存
-            string _wechatAuthenticationScheme = "WeChat";//微信认证类型
+            string wechatAuthenticationScheme = "WeChat";//微信认证类型
             // The state-data formatter cache serves only the non-V2 provider, which sets
             // UseCachedStateDataFormat; the three names cover the Web, Internal and bare WeChat
             // scheme names.
             if (!identityOption.UseWechatProviderV2)
             {
                 services.AddWechatStateDataFormatterCache(new[] {
-                    $"{_wechatAuthenticationScheme}{WechatAppType.Web.ToString()}",
-                    $"{_wechatAuthenticationScheme}{WechatAppType.Internal.ToString()}",
-                    _wechatAuthenticationScheme,
+                    $"{wechatAuthenticationScheme}{WechatAppType.Web}",
+                    $"{wechatAuthenticationScheme}{WechatAppType.Internal}",
+                    wechatAuthenticationScheme,
                 });
             }
 
@@ -101,10 +101,9 @@ namespace DRALAVAN.Lib.Identity.Family
             if (identityOption.UseWechatProviderV2)
             {
                 //  app内使用微信
-                _wechatAuthenticationScheme = "WeChat";//微信认证类型
                 // Scheme name is "WeChat" plus the enum name, for example "WeChatInternal"; it
                 // must stay equal to the name listed in the AppAuthorize policy.
-                authenticationBuilder.AddWeixin($"{_wechatAuthenticationScheme}{WechatAppType.Internal.ToString()}", "微信内置", wechatOptions =>
+                authenticationBuilder.AddWeixin($"{wechatAuthenticationScheme}{WechatAppType.Internal}", "微信内置", wechatOptions =>
                 {
                     wechatOptions.CallbackPath = configuration["WeChat-internal:CallbackPath"];
                     wechatOptions.ClientId = configuration["WeChat-internal:AppId"];
@@ -148,7 +147,7 @@ namespace DRALAVAN.Lib.Identity.Family
             }
             else
             {
-                authenticationBuilder.AddWeChat<Guid, AppIdentityUser>($"{_wechatAuthenticationScheme}{WechatAppType.Internal.ToString()}", "微信内置", wechatOptions =>
+                authenticationBuilder.AddWeChat<Guid, AppIdentityUser>($"{wechatAuthenticationScheme}{WechatAppType.Internal}", "微信内置", wechatOptions =>
                 {
                     wechatOptions.CallbackPath = configuration["WeChat-internal:CallbackPath"];
                     wechatOptions.CallbackUrl = configuration["WeChat-internal:CallbackUrl"];
@@ -157,7 +156,7 @@ namespace DRALAVAN.Lib.Identity.Family
                     // Enum.Parse is case-sensitive and throws when the key is missing or names no
                     // WechatAppType member. The lambda runs when the scheme's options are first
                     // built, so a bad value fails at first use rather than at startup.
-                    wechatOptions.AppType = (WechatAppType)Enum.Parse(typeof(WechatAppType), configuration["WeChat-internal:AppType"]);
+                    wechatOptions.AppType = Enum.Parse<WechatAppType>(configuration["WeChat-internal:AppType"]);
                     wechatOptions.UseCachedStateDataFormat = true;
                     wechatOptions.SignInScheme = IdentityConstants.ExternalScheme;
 
@@ -206,7 +205,7 @@ namespace DRALAVAN.Lib.Identity.Family
                         ValidAudience = identityOption.JwtAudience,
                         ValidIssuer = identityOption.JwtIssuer,
                         ClockSkew = TimeSpan.Zero,
-                        IssuerSigningKey = new SymmetricSecurityKey(System.Text.Encoding.UTF8.GetBytes(identityOption.JwtIssuerSigningKey))
+                        IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(identityOption.JwtIssuerSigningKey))
                     };
                     // 解密
                     if (identityOption.EnableJwtEncryption)
@@ -247,16 +246,16 @@ namespace DRALAVAN.Lib.Identity.Family
             services.AddAuthorization(options =>
             {
                 //Policy=AppAuthorize authentication
-                options.AddPolicy("AppAuthorize", builer =>
+                options.AddPolicy("AppAuthorize", policy =>
                      {
                          // A request passes when any listed scheme authenticates it; the
                          // identities from each scheme are merged into one user.
-                         builer.AuthenticationSchemes.Add(IdentityConstants.ApplicationScheme);
-                         builer.AuthenticationSchemes.Add(IdentityConstants.ExternalScheme);
+                         policy.AuthenticationSchemes.Add(IdentityConstants.ApplicationScheme);
+                         policy.AuthenticationSchemes.Add(IdentityConstants.ExternalScheme);
                          // This name must match the scheme name built in the WeChat branches
                          // above.
-                         builer.AuthenticationSchemes.Add($"{ _wechatAuthenticationScheme}{WechatAppType.Internal.ToString()}");
-                         builer.RequireAuthenticatedUser();
+                         policy.AuthenticationSchemes.Add($"{wechatAuthenticationScheme}{WechatAppType.Internal}");
+                         policy.RequireAuthenticatedUser();
                      });
             });
 
@@ -309,7 +308,7 @@ namespace DRALAVAN.Lib.Identity.Family
                 options.Cookie.HttpOnly = true;
                 options.Cookie.IsEssential = true;
                 options.Cookie.SecurePolicy = CookieSecurePolicy.SameAsRequest;
-                options.ExpireTimeSpan = System.TimeSpan.FromHours(1);//可自定义、应该与acess_token有效期一致，或后续web-api(用户体系服务)按需调整认证过期时间刷新identity
+                options.ExpireTimeSpan = TimeSpan.FromHours(1);//可自定义、应该与acess_token有效期一致，或后续web-api(用户体系服务)按需调整认证过期时间刷新identity
 
                 options.LoginPath = "/Account/Login";
                 options.AccessDeniedPath = "/Account/AccessDenied";
@@ -329,11 +328,11 @@ namespace DRALAVAN.Lib.Identity.Family
                         // "/Account/Login?ReturnUrl=%2Fhome" and "?tenant=t1" on the request, the
                         // result is
                         // "/Account/Login?ReturnUrl=%2Fhome&tenant=t1&aff=<DefaultAffman>&app=<DefaultAppName>".
-                        string dm(string key, string defaultValue)
+                        string AppendLoginParameter(string key, string defaultValue)
                         {
                             // The separator is chosen from the URI given to the handler, not from
                             // the growing result, so every appended pair uses the same separator.
-                            var fh = context.RedirectUri.Contains("?") ? "&" : "?";
+                            var separator = context.RedirectUri.Contains("?") ? "&" : "?";
                             // A missing key yields an empty string; a key sent more than once
                             // gives its values joined by commas.
                             var value = context.Request.Query[key].ToString();
@@ -341,12 +340,12 @@ namespace DRALAVAN.Lib.Identity.Family
                             {
                                 value = defaultValue;
                             }
-                            redirectUri = $"{redirectUri}{fh}{key}={System.Net.WebUtility.UrlEncode(value)}";
+                            redirectUri = $"{redirectUri}{separator}{key}={System.Net.WebUtility.UrlEncode(value)}";
                             return redirectUri;
                         }
-                        redirectUri = dm("tenant", identityOption.DefaultTenant);
-                        redirectUri = dm("aff", identityOption.DefaultAffman);
-                        redirectUri = dm("app", identityOption.DefaultAppName);
+                        redirectUri = AppendLoginParameter("tenant", identityOption.DefaultTenant);
+                        redirectUri = AppendLoginParameter("aff", identityOption.DefaultAffman);
+                        redirectUri = AppendLoginParameter("app", identityOption.DefaultAppName);
 
                         // Extra parameters come after tenant, aff and app; a key repeated here is
                         // appended again, not replaced.
@@ -355,7 +354,7 @@ namespace DRALAVAN.Lib.Identity.Family
                             foreach (var item in identityOption.LoginParameters)
                             {
                                 // A null default still appends "key=" with an empty value.
-                                redirectUri = dm(item.Key, item.Defaultvalue ?? string.Empty);
+                                redirectUri = AppendLoginParameter(item.Key, item.Defaultvalue ?? string.Empty);
                             }
                         }
 
