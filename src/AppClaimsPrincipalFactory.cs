@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
+using DRALAVAN.Lib.Identity.Family.Configuration;
 using DRALAVAN.Lib.Identity.Family.Service;
 
 namespace DRALAVAN.Lib.Identity.Family
@@ -30,8 +31,6 @@ namespace DRALAVAN.Lib.Identity.Family
         {
             var claims = await base.GenerateClaimsAsync(user);
 
-            string tenantId = user.TenantId;
-          var newClaims=new List<Claim>();       
             #region InitUser Claim
 
             if (UserManager is AppUserManager manager)
@@ -42,32 +41,28 @@ namespace DRALAVAN.Lib.Identity.Family
                 var defaultInfant = await manager.GetDefaultInfantByUser(user.Id);
                 string infantId = defaultInfant?.Id.ToString() ?? Guid.Empty.ToString();
                 string infantName = defaultInfant?.NickName ?? String.Empty;
-                claims.AddClaim(new Claim("APP_DEFAULT_INFANT", infantId));
-                claims.AddClaim(new Claim("APP_DEFAULT_INFANT_NAME", infantName));
+                claims.AddClaim(new Claim(AppIdentityConsts.IdentityUserDefaultInfantClaim, infantId));
+                claims.AddClaim(new Claim(AppIdentityConsts.IdentityUserDefaultInfantNameClaim, infantName));
             }
 
             #endregion
 
             // Claim values cannot be null, so missing nickname and channel become empty strings;
             // OWNED_APP carries the raw "|"-joined channel text, not a split list.
-            newClaims.AddRange(new List<Claim>()
+            claims.AddClaims(new List<Claim>()
         {
-            new ("APP_USER_TENANT", tenantId),
-            new ("APP_USER_NICKNAME", user.NickName??""),
-            new ("OWNED_APP", user.RegisterChannel??""),
+            new (AppIdentityConsts.IdentityTenantClaim, user.TenantId),
+            new (AppIdentityConsts.IdentityUserNickNameClaim, user.NickName??""),
+            new (AppIdentityConsts.IdentityUserOwnedAppClaim, user.RegisterChannel??""),
         });
-
-
-
-            claims.AddClaims(newClaims);
 
 
             // The base factory may already have added a name identifier; removing it first keeps
             // exactly one, so FindFirst returns the user id added below.
-            Claim? claimTypeHttpName = claims.FindFirst(ClaimTypes.NameIdentifier);
-            if (claimTypeHttpName is not null)
+            Claim? nameIdentifierClaim = claims.FindFirst(ClaimTypes.NameIdentifier);
+            if (nameIdentifierClaim is not null)
             {
-                claims.RemoveClaim(claimTypeHttpName);
+                claims.RemoveClaim(nameIdentifierClaim);
             }
 
             //nameidentifier 添加userid

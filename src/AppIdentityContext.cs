@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
 using DRALAVAN.Lib.Data;
 using DRALAVAN.Lib.Data.Extension;
+using DRALAVAN.Lib.Identity.Family.Configuration;
 
 namespace DRALAVAN.Lib.Identity.Family
 {
@@ -40,21 +41,21 @@ namespace DRALAVAN.Lib.Identity.Family
             #region AppIdentityUser Config
 
             // Capped at 450 so the column stays short enough to be indexed on SQL Server.
-            builder.Entity<AppIdentityUser>().ToTable("AppUser").Property(s => s.WechatUnionId).HasMaxLength(450);
+            builder.Entity<AppIdentityUser>().ToTable(AppIdentityConsts.IdentityUserTable).Property(s => s.WechatUnionId).HasMaxLength(450);
 
 
-            builder.Entity<AppIdentityRole>().ToTable("AppRole");
-            builder.Entity<IdentityUserRole<Guid>>().ToTable("AppUserRoles");
+            builder.Entity<AppIdentityRole>().ToTable(AppIdentityConsts.IdentityRoleTable);
+            builder.Entity<IdentityUserRole<Guid>>().ToTable(AppIdentityConsts.IdentityUserRoleTable);
 
-            builder.Entity<IdentityUserClaim<Guid>>().ToTable("AppUserClaims");
+            builder.Entity<IdentityUserClaim<Guid>>().ToTable(AppIdentityConsts.IdentityUserClaimTable);
 
             // Same 450 cap on the alternate provider key so it stays indexable.
-            builder.Entity<AppUserLogin>().ToTable("AppUserLogins").Property(s => s.ProviderAlterKey).HasMaxLength(450);
+            builder.Entity<AppUserLogin>().ToTable(AppIdentityConsts.IdentityUserLoginTable).Property(s => s.ProviderAlterKey).HasMaxLength(450);
 
 
-            builder.Entity<IdentityUserToken<Guid>>().ToTable("AppUserTokens");
+            builder.Entity<IdentityUserToken<Guid>>().ToTable(AppIdentityConsts.IdentityUserTokenTable);
 
-            builder.Entity<IdentityRoleClaim<Guid>>().ToTable("AppRoleClaims");
+            builder.Entity<IdentityRoleClaim<Guid>>().ToTable(AppIdentityConsts.IdentityRoleClaimTable);
 
 
 
@@ -67,7 +68,7 @@ namespace DRALAVAN.Lib.Identity.Family
             // Infant is mapped here with its own key and a required owner, since it is not part of
             // the Identity base model.
             builder.Entity<Infant>().HasKey(e => e.Id);
-            builder.Entity<Infant>().ToTable("AppInfant");
+            builder.Entity<Infant>().ToTable(AppIdentityConsts.IdentityUserInfantTable);
 
             builder.Entity<Infant>().Property(s => s.NickName).HasMaxLength(120);
             builder.Entity<Infant>().Property(s => s.UserId).IsRequired(true);
@@ -82,7 +83,7 @@ namespace DRALAVAN.Lib.Identity.Family
             // SQL Server generates sequential Guids when no Id is supplied, keeping inserts in
             // index order.
             builder.Entity<AppIdentityUserExtendInfo>().Property(e => e.Id).HasDefaultValueSql("newsequentialid()");
-            builder.Entity<AppIdentityUserExtendInfo>().ToTable("AppUserExtends");                     
+            builder.Entity<AppIdentityUserExtendInfo>().ToTable(AppIdentityConsts.IdentityUserExtendInfoTable);                     
             builder.Entity<AppIdentityUserExtendInfo>().Property(e=>e.ExtType).IsRequired(true);
 
             // Each extension row belongs to one user; the user's ExtendInformations collection is
