@@ -125,7 +125,6 @@ namespace DRALAVAN.Lib.Identity.Family.Service
         public async Task<IdentityResult> AddAppUserLoginAsync(AppIdentityUser user, AppUserLogin login)
         {
             ThrowIfDisposed();
-            var loginStore = _appUserStore;
             // login is checked before user, so when both are null the exception names login.
             if (login == null)
             {
@@ -144,7 +143,7 @@ namespace DRALAVAN.Lib.Identity.Family.Service
                 Logger.LogWarning(4, "AddLogin for user failed because it was already associated with another user.");
                 return IdentityResult.Failed(ErrorDescriber.LoginAlreadyAssociated());
             }
-            await loginStore.AddAppUserLogin(user, login, CancellationToken);
+            await _appUserStore.AddAppUserLogin(user, login, CancellationToken);
             // The base update runs the user validators and persists the user. Its IdentityResult
             // is returned as is, so a validation failure shows up here even though the login row
             // was already handed to the store.
@@ -162,12 +161,11 @@ namespace DRALAVAN.Lib.Identity.Family.Service
         public async Task<IList<AppUserLogin>> GetAppLoginsAsync(AppIdentityUser user)
         {
             ThrowIfDisposed();
-            var loginStore = _appUserStore;
             if (user == null)
             {
                 throw new ArgumentNullException(nameof(user));
             }
-            return await loginStore.GetAppLoginAsync(user, CancellationToken);
+            return await _appUserStore.GetAppLoginAsync(user, CancellationToken);
         }
 
         /// <summary>

@@ -43,7 +43,7 @@ namespace DRALAVAN.Lib.Identity.Family.Service
         private DbSet<TUserToken> UserTokens => Context.Set<TUserToken>();
         private DbSet<TInfant> Infants => Context.Set<TInfant>();
 
-        public virtual async Task<IList<TKey>> GetRoleIdsAsync(TUser user, CancellationToken cancellationToken = default(CancellationToken))
+        public virtual async Task<IList<TKey>> GetRoleIdsAsync(TUser user, CancellationToken cancellationToken = default)
         {
             cancellationToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();
@@ -54,7 +54,7 @@ namespace DRALAVAN.Lib.Identity.Family.Service
             // The join drops role links whose role row no longer exists.
             IQueryable<TKey> query = from userRole in UserRoles
                                      join role in Roles on userRole.RoleId equals role.Id
-                                     where userRole.UserId.Equals((user.Id))
+                                     where userRole.UserId.Equals(user.Id)
                                      select role.Id;
             return await query.ToListAsync(cancellationToken);
         }
@@ -66,7 +66,7 @@ namespace DRALAVAN.Lib.Identity.Family.Service
         /// <param name="provider"></param>
         /// <param name="cancellationToken"></param>
         /// <returns></returns>
-        public async Task<TUser?> GetUserByUserLogin(string key, string provider, CancellationToken cancellationToken = default(CancellationToken))
+        public async Task<TUser?> GetUserByUserLogin(string key, string provider, CancellationToken cancellationToken = default)
         {
             cancellationToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();
@@ -76,7 +76,7 @@ namespace DRALAVAN.Lib.Identity.Family.Service
                         join login in UserLogins on user.Id equals login.UserId
                         where login.ProviderKey == key && login.LoginProvider == provider
                         select user;
-            return await query.FirstOrDefaultAsync<TUser>();
+            return await query.FirstOrDefaultAsync();
         }
         /// <summary>
         ///  通过提供方key获取对应的user
@@ -85,7 +85,7 @@ namespace DRALAVAN.Lib.Identity.Family.Service
         /// <param name="provider"></param>
         /// <param name="cancellationToken"></param>
         /// <returns></returns>
-        public async Task<TUser?> GetUserByProviderAlterKey(string alterKey, string provider, CancellationToken cancellationToken = default(CancellationToken))
+        public async Task<TUser?> GetUserByProviderAlterKey(string alterKey, string provider, CancellationToken cancellationToken = default)
         {
             cancellationToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();
@@ -99,9 +99,7 @@ namespace DRALAVAN.Lib.Identity.Family.Service
             var query = from u in Users
                         join l in this.UserLogins.Where(s => ((IWechatOpenUserLogin)s).ProviderAlterKey.Equals(alterKey) && s.LoginProvider == provider) on u.Id equals l.UserId
                         select u;
-            var user = await query.FirstOrDefaultAsync<TUser>();
-
-            return user;
+            return await query.FirstOrDefaultAsync();
         }
 
         public async Task<TUser?> GetUserByWechatUnionId(string unionId, CancellationToken cancellationToken = default)
@@ -117,7 +115,7 @@ namespace DRALAVAN.Lib.Identity.Family.Service
             var query = from user in Users
                         where ((IWechatOpenUser)user).WechatUnionId.Equals(unionId)
                         select user;
-            return await query.FirstOrDefaultAsync<TUser>();
+            return await query.FirstOrDefaultAsync();
         }
 
         public async Task<TUser?> GetUserWithExtendInfo(TKey userId, string userExtendsInfoPropertyName = "ExtendInformations", CancellationToken cancellationToken = default)
@@ -126,8 +124,7 @@ namespace DRALAVAN.Lib.Identity.Family.Service
             ThrowIfDisposed();
             // The include name must be a navigation on TUser, or EF Core throws. The default is
             // "ExtendInformations".
-            var res = Context.Set<TUser>().Include(userExtendsInfoPropertyName).AsQueryable<TUser>().FirstOrDefaultAsync(s => s.Id.Equals(userId));
-            return await res;
+            return await Context.Set<TUser>().Include(userExtendsInfoPropertyName).FirstOrDefaultAsync(s => s.Id.Equals(userId));
         }
 
         public async Task<IList<TUserExtends>> GetExtendInfoByUser(TKey userId, CancellationToken cancellationToken = default)
@@ -135,8 +132,7 @@ namespace DRALAVAN.Lib.Identity.Family.Service
             cancellationToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();
             // Results are not tracked. Changes to them need the upsert methods, not SaveChanges.
-            var res = Context.Set<TUserExtends>().AsQueryable<TUserExtends>().Where(s => s.UserId.Equals(userId)).AsNoTracking().ToListAsync();
-            return await res;
+            return await Context.Set<TUserExtends>().Where(s => s.UserId.Equals(userId)).AsNoTracking().ToListAsync();
         }
 
         /// <summary>
@@ -153,29 +149,27 @@ namespace DRALAVAN.Lib.Identity.Family.Service
             // the insert or upsert below.
             var entities = data.Select(s =>
             {
-                var str = s.Value;
-                var str1 = str;
-                var str2 = "";
+                var extValue = s.Value;
+                var extValueAppend = "";
                 if (useValueSpliter)
                 {
                     // With "|" as the spliter, "a|b" gives ExtValue "a" and ExtValueAppend "b".
                     // "a|b|c" keeps only "a" and "b", and a value without "|" stays whole with an
                     // empty append.
-                    var tmp = str.Split(valueSpliter);
-                    if (tmp.Length > 1)
+                    var parts = extValue.Split(valueSpliter);
+                    if (parts.Length > 1)
                     {
-                        str1 = tmp[0];
-                        str2 = tmp[1];
+                        extValue = parts[0];
+                        extValueAppend = parts[1];
                     }
                 }
-                var entity = new TUserExtends
+                return new TUserExtends
                 {
                     ExtType = s.Key,
-                    ExtValue = str1,
-                    ExtValueAppend = str2,
+                    ExtValue = extValue,
+                    ExtValueAppend = extValueAppend,
                     UserId = userId
                 };
-                return entity;
             });
             int res = 0;
 
@@ -245,12 +239,10 @@ namespace DRALAVAN.Lib.Identity.Family.Service
 
             // The upsert runs its own statement straight against the database, outside the change
             // tracker. It returns the affected row count, and the upserted rows are not tracked.
-            var res = Context.Set<TUserExtends>().UpsertRange(entities)
+            return await Context.Set<TUserExtends>().UpsertRange(entities)
             .On(match)
             .WhenMatched(update)
             .RunAsync(cancellationToken);
-
-            return await res;
         }
         private async Task<int> _forceAddUserExtends(IEnumerable<TUserExtends> entities, CancellationToken cancellationToken = default)
         {
@@ -265,7 +257,7 @@ namespace DRALAVAN.Lib.Identity.Family.Service
             cancellationToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();
             // Untracked. Editing these requires EditInfant, which marks them modified.
-            var query = Context.Set<TInfant>().AsQueryable().Where(s => s.UserId.Equals(userId)).AsNoTracking();
+            var query = Context.Set<TInfant>().Where(s => s.UserId.Equals(userId)).AsNoTracking();
             return await query.ToListAsync();
         }
 
@@ -273,22 +265,20 @@ namespace DRALAVAN.Lib.Identity.Family.Service
         {
             cancellationToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();
-            return await Context.Set<TInfant>().AsQueryable().AsNoTracking().FirstOrDefaultAsync(s => s.Id.Equals(infantId));
+            return await Context.Set<TInfant>().AsNoTracking().FirstOrDefaultAsync(s => s.Id.Equals(infantId));
         }
 
         public async Task<TInfant> GetDefaultInfantByUser(TKey userId, CancellationToken cancellationToken = default)
         {
             cancellationToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();
-            var query = Context.Set<TInfant>().AsQueryable().Where(s => s.UserId.Equals(userId) && s.IsDefault == true).AsNoTracking().FirstOrDefaultAsync();
-            return await query;
+            return await Context.Set<TInfant>().Where(s => s.UserId.Equals(userId) && s.IsDefault == true).AsNoTracking().FirstOrDefaultAsync();
         }
 
         public async Task<bool> IsPhoneNumberConfirmedByUser(TKey userId)
         {
             // This is false for an unknown user, for an empty number, or for an unconfirmed one.
-            var user = await Context.Set<TUser>().AnyAsync(s => s.Id.Equals(userId) &&  !string.IsNullOrEmpty(s.PhoneNumber)  && s.PhoneNumberConfirmed == true);
-            return user;
+            return await Context.Set<TUser>().AnyAsync(s => s.Id.Equals(userId) &&  !string.IsNullOrEmpty(s.PhoneNumber)  && s.PhoneNumberConfirmed == true);
         }
 
 
@@ -405,7 +395,7 @@ namespace DRALAVAN.Lib.Identity.Family.Service
         }
         #endregion
 
-        public Task AddAppUserLogin(TUser user, TUserLogin login, CancellationToken cancellationToken = default(CancellationToken))
+        public Task AddAppUserLogin(TUser user, TUserLogin login, CancellationToken cancellationToken = default)
         {
             cancellationToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();
@@ -422,7 +412,7 @@ namespace DRALAVAN.Lib.Identity.Family.Service
             return Task.FromResult(false);
         }
 
-        public async Task<IList<TUserLogin>> GetAppLoginAsync(TUser user, CancellationToken cancellationToken = default(CancellationToken))
+        public async Task<IList<TUserLogin>> GetAppLoginAsync(TUser user, CancellationToken cancellationToken = default)
         {
             cancellationToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();
@@ -446,7 +436,7 @@ namespace DRALAVAN.Lib.Identity.Family.Service
                 // affCalucator turns the referrer id into the same string that referred users
                 // store in Affman, so the count is an exact match on that string.
                 var affString = affCalucator(userId);
-                _logger.LogInformation(affString.ToString());
+                _logger.LogInformation(affString);
                 return await users.CountAsync((u) => u.Affman.Equals(affString), cancellationToken);
             }
             return 0;
@@ -461,12 +451,11 @@ namespace DRALAVAN.Lib.Identity.Family.Service
                 // Users with no referrer form one group, and its null key is passed to
                 // affDecryptor too. affDecryptor runs in memory on each group key, and two groups
                 // that decrypt to the same key make ToDictionaryAsync throw.
-                var res = users.GroupBy(u => u.Affman)
+                return await users.GroupBy(u => u.Affman)
                            .Select(g => new { GroupId = g.Key, Count = g.Count() })
                            .OrderByDescending(s => s.Count)
                            .Take(top)
                            .ToDictionaryAsync(g => affDecryptor(g.GroupId), g => g.Count);
-                return await res;
             }
             return new Dictionary<TKey, int>();
         }
@@ -488,7 +477,7 @@ namespace DRALAVAN.Lib.Identity.Family.Service
                     if (user is AppIdentityUser appUser)
                     {
                         appUser.WechatUnionId = alterKey;
-                        Context.Entry((TUser)(object)appUser).Property(p => (p as IWechatOpenUser)!.WechatUnionId).IsModified = true;
+                        Context.Entry(user).Property(p => (p as IWechatOpenUser)!.WechatUnionId).IsModified = true;
                     }
                     // Login rows are touched only when TUserLogin can hold an AppUserLogin. Every
                     // login of this user for the given provider gets the same alter key.
@@ -500,7 +489,7 @@ namespace DRALAVAN.Lib.Identity.Family.Service
                             if (login is AppUserLogin appLogin)
                             {
                                 appLogin.ProviderAlterKey = alterKey;
-                                Context.Entry((TUserLogin)(object)appLogin).Property(p => (p as IWechatOpenUserLogin)!.ProviderAlterKey).IsModified = true;
+                                Context.Entry(login).Property(p => (p as IWechatOpenUserLogin)!.ProviderAlterKey).IsModified = true;
                             }
                         }
                     }
