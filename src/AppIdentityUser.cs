@@ -52,11 +52,7 @@ namespace DRALAVAN.Lib.Identity.Family
         /// 销售指标完成链接到这个Id，实例的Id
         /// 销售流程数据属性需体现这个Id
         /// </summary>
-        public string Affman { set; 
-#pragma warning disable CA1822 // 将成员标记为 static
-            get;            
-        }
-#pragma warning restore CA1822 // 将成员标记为 static
+        public string Affman { get; set; }
 
 
         /// <summary>

@@ -401,13 +401,13 @@ namespace DRALAVAN.Lib.Identity.Family.Service
     /// </summary>
     public class ClaimsPrincipalAccessor
     {
-        private readonly Microsoft.AspNetCore.Http.IHttpContextAccessor _httpContextAccessor;
+        private readonly IHttpContextAccessor _httpContextAccessor;
 
         /// <summary>
         /// 当前登录用户信息声明主体访问器
         /// </summary>
         /// <param name="httpContextAccessor"></param>
-        public ClaimsPrincipalAccessor(Microsoft.AspNetCore.Http.IHttpContextAccessor httpContextAccessor)
+        public ClaimsPrincipalAccessor(IHttpContextAccessor httpContextAccessor)
         {
             _httpContextAccessor = httpContextAccessor;
         }

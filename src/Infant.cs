@@ -41,7 +41,7 @@ namespace DRALAVAN.Lib.Identity.Family
         /// it changes as time passes.
         /// </summary>
         public int AgeInMonth =>
-            DRALAVAN.Lib.Core.GlobalHelper.DateTimeDiff.toResult(DateTime.Now, BirthDate, GlobalHelper.diffResultFormat.Format4)[0];
+            GlobalHelper.DateTimeDiff.toResult(DateTime.Now, BirthDate, GlobalHelper.diffResultFormat.Format4)[0];
 
 
         [ForeignKey("UserId")]
